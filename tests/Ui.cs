@@ -1,0 +1,183 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+namespace VDM.Tests
+{
+	/// <summary>
+	/// The tests share one registry, the device root and the screen, so they run one at a time,
+	/// and what they leave there goes at the end.
+	/// </summary>
+	[CollectionDefinition("programs")]
+	public class Programs : ICollectionFixture<Programs>, IDisposable
+	{
+		public void Dispose()
+		{
+			Directory.Delete(Ui.Registry, true);
+			File.Delete("/rdpconn_0.rdp");
+			File.Delete("/rdpconn_1.rdp");
+			File.Delete("/hpboxfiller.ini");
+		}
+	}
+
+	/// <summary>
+	/// Runs a program's form on a UI thread of its own, as its Program.Main does, and reaches
+	/// its controls by Name from the test thread.
+	/// </summary>
+	public class Ui
+	{
+		public static readonly string OutDir = AppDomain.CurrentDomain.BaseDirectory;
+		public static readonly string Registry = Path.Combine(Path.GetTempPath(), "vdm-tests-registry-" + Process.GetCurrentProcess().Id);
+
+		static Ui()
+		{
+			// A registry of the tests' own, and the output folder as the working folder, as
+			// the programs run from it; then the thin client's values, as its setup step writes them.
+			Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Registry);
+			Environment.CurrentDirectory = OutDir;
+			ThinClient("Administrator");
+		}
+
+		public static void ThinClient(string user)
+		{
+			Process setup = Mono("ThinClientSetup.exe", user);
+			setup.WaitForExit();
+		}
+
+		public static Process Mono(string exe, string args)
+		{
+			ProcessStartInfo info = new ProcessStartInfo("mono", exe + " " + args);
+			info.UseShellExecute = false;
+			info.WorkingDirectory = OutDir;
+			return Process.Start(info);
+		}
+
+		public Form Form;
+		Thread thread;
+
+		public Ui(Func<Form> create)
+		{
+			ManualResetEvent ready = new ManualResetEvent(false);
+			thread = new Thread(delegate ()
+			{
+				Form = create();
+				ready.Set();
+				if (!Form.IsDisposed)
+					Application.Run(Form);
+			});
+			thread.IsBackground = true;
+			thread.Start();
+			Assert.True(ready.WaitOne(30000), "the form was not created");
+		}
+
+		public bool Ended { get { return thread.Join(0); } }
+
+		public static T Find<T>(Form form, string name) where T : Control
+		{
+			Control[] found = form.Controls.Find(name, true);
+			Assert.True(found.Length == 1, "no control " + name + " in " + form.Name);
+			return (T)found[0];
+		}
+
+		public static void On(Form form, Action action)
+		{
+			form.Invoke(action);
+		}
+
+		public static T On<T>(Form form, Func<T> get)
+		{
+			return (T)form.Invoke(get);
+		}
+
+		public static void Click(Form form, string button)
+		{
+			On(form, delegate { Find<Button>(form, button).PerformClick(); });
+		}
+
+		public static void SetText(Form form, string control, string text)
+		{
+			On(form, delegate { Find<Control>(form, control).Text = text; });
+		}
+
+		public static string GetText(Form form, string control)
+		{
+			return On(form, delegate { return Find<Control>(form, control).Text; });
+		}
+
+		public static void Until(Func<bool> done, string what)
+		{
+			DateTime end = DateTime.Now.AddSeconds(30);
+			while (!done())
+			{
+				Assert.True(DateTime.Now < end, "timed out waiting for " + what);
+				Thread.Sleep(100);
+			}
+		}
+
+		public static Form[] OpenForms()
+		{
+			try
+			{
+				Form[] forms = new Form[Application.OpenForms.Count];
+				((System.Collections.ICollection)Application.OpenForms).CopyTo(forms, 0);
+				return forms;
+			}
+			catch (ArgumentException)
+			{
+				return OpenForms();   // the list changed while it was copied
+			}
+		}
+
+		/// <summary>
+		/// Waits for the message box whose text holds part, answers it with the button of that
+		/// text (or closes it when button is null) and returns its whole text.
+		/// </summary>
+		public static string Answer(string part, string button)
+		{
+			Form box = null;
+			string text = null;
+			Until(delegate
+			{
+				foreach (Form f in OpenForms())
+				{
+					FieldInfo field = f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
+					if (field != null && f.Visible && ((string)field.GetValue(f)).Contains(part))
+					{
+						box = f;
+						text = (string)field.GetValue(f);
+					}
+				}
+				return box != null;
+			}, "a message box saying " + part);
+			On(box, delegate
+			{
+				foreach (Control c in box.Controls)
+					if (button != null && c is Button && c.Text == button)
+					{
+						((Button)c).PerformClick();
+						return;
+					}
+				box.Close();
+			});
+			return text;
+		}
+
+		/// <summary>Waits for the open form whose Text is title, or null past the time limit.</summary>
+		public static Form Open(string title)
+		{
+			Form found = null;
+			Until(delegate
+			{
+				foreach (Form f in OpenForms())
+					if (f.Text == title && f.Visible)
+						found = f;
+				return found != null;
+			}, "the window " + title);
+			return found;
+		}
+	}
+}
