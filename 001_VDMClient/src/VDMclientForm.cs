@@ -393,6 +393,7 @@ namespace VDMClient
             this.Name = "VDMclientForm";
             this.Text = "View Client";
             this.Load += new System.EventHandler(this.VDMclientForm_Load);
+            this.Shown += new System.EventHandler(this.VDMclientForm_Shown);
             this.EnabledChanged += new System.EventHandler(this.VDMclientForm_EnabledChanged);
             this.Closing += new System.ComponentModel.CancelEventHandler(this.VDMclientForm_Closing);
             this.panelDisclaimer.ResumeLayout(false);
@@ -414,6 +415,7 @@ namespace VDMClient
             ConnList = new ArrayList();
             locked = false;
             RDPVersion = "6.0";
+            hideRDPbar = "false";
             TempResponse = "";
             if (args.Length == 1)
             {
@@ -532,6 +534,8 @@ namespace VDMClient
                         }
                     }
                     file.Close();
+                    if ( LI_Default.brokersURL.IndexOf( "/" ) != 0 )
+                        LI_Default.brokersURL = "/" + LI_Default.brokersURL;
                     textBoxServer.Text = LI_Default.server;
                     textBoxUser.Text = (LI_Default.username);
                     textBoxPass.Text = (LI_Default.password);
@@ -697,6 +701,10 @@ namespace VDMClient
         private void VDMclientForm_Load(object sender, System.EventArgs e)
         {
             CenterForm(this);
+        }
+        private void VDMclientForm_Shown(object sender, System.EventArgs e)
+        {
+            // Connecting disables the form, which must be shown first to take input again.
             if (LI_Default.AutoLogin || locked == true)
                 doNext();
         }
@@ -890,6 +898,7 @@ namespace VDMClient
             }
             else if ( result == "partial" )
             {
+                LoginScreen();
                 switch ( screenName )
                 {
                     case "windows-password":
