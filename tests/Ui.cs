@@ -42,6 +42,9 @@ namespace VDM.Tests
 			ThinClient("Administrator");
 		}
 
+		/// <summary>Runs the shared set-up above, once.</summary>
+		public static void Ready() {}
+
 		public static void ThinClient(string user)
 		{
 			Process setup = Mono("ThinClientSetup.exe", user);
@@ -71,6 +74,7 @@ namespace VDM.Tests
 			});
 			thread.IsBackground = true;
 			thread.Start();
+			running.Add(this);
 			Assert.True(ready.WaitOne(30000), "the form was not created");
 		}
 
@@ -93,9 +97,39 @@ namespace VDM.Tests
 			return (T)form.Invoke(get);
 		}
 
+		/// <summary>Clicks without waiting, as a click may open a dialog that waits for an answer.</summary>
 		public static void Click(Form form, string button)
 		{
-			On(form, delegate { Find<Button>(form, button).PerformClick(); });
+			form.BeginInvoke((Action)delegate { Find<Button>(form, button).PerformClick(); });
+		}
+
+		/// <summary>The ids of the running processes whose command line holds part.</summary>
+		public static int[] Processes(string part)
+		{
+			System.Collections.Generic.List<int> found = new System.Collections.Generic.List<int>();
+			foreach (string dir in Directory.GetDirectories("/proc"))
+			{
+				int pid;
+				if (!int.TryParse(Path.GetFileName(dir), out pid))
+					continue;
+				try
+				{
+					if (File.ReadAllText(dir + "/cmdline").Replace('\0', ' ').Contains(part))
+						found.Add(pid);
+				}
+				catch (IOException) {}
+				catch (UnauthorizedAccessException) {}
+			}
+			return found.ToArray();
+		}
+
+		public static void Kill(string part)
+		{
+			foreach (int pid in Processes(part))
+			{
+				try { Process.GetProcessById(pid).Kill(); } catch (Exception) {}
+			}
+			Until(delegate { return Processes(part).Length == 0; }, part + " to end");
 		}
 
 		public static void SetText(Form form, string control, string text)
@@ -132,6 +166,49 @@ namespace VDM.Tests
 			}
 		}
 
+		static System.Collections.Generic.List<Ui> running = new System.Collections.Generic.List<Ui>();
+
+		/// <summary>
+		/// Closes every window, the newest first, once no request is under way (a request ends
+		/// in its window), and waits for the forms' threads to end.
+		/// </summary>
+		public static void CloseAll()
+		{
+			Until(delegate
+			{
+				bool busy = false;
+				foreach (Form f in OpenForms())
+				{
+					if (f.Visible && f.GetType().Name == "MessageBoxForm")
+						f.BeginInvoke((Action)delegate { f.Close(); });
+					busy |= f.Visible && f.GetType().Name == "ProgressForm";
+				}
+				return !busy;
+			}, "the requests to end");
+			// One at a time: closing the list shows the login window again.
+			Form last;
+			while ((last = Newest(true)) != null || (last = Newest(false)) != null)
+			{
+				Form f = last;
+				try { f.BeginInvoke((Action)delegate { f.Close(); }); } catch (Exception) {}
+				Until(delegate { return f.IsDisposed || !f.Visible || running.TrueForAll(delegate (Ui ui) { return ui.Ended; }); }, "the window " + f.Text + " to close");
+				if (!f.IsDisposed && running.TrueForAll(delegate (Ui ui) { return ui.Ended; }))
+					break;
+			}
+			Until(delegate { return running.TrueForAll(delegate (Ui ui) { return ui.Ended; }); }, "the windows to close");
+			running.Clear();
+		}
+
+		/// <summary>The newest open form that is shown (or else one that is hidden), or null.</summary>
+		static Form Newest(bool shown)
+		{
+			Form[] forms = OpenForms();
+			for (int i = forms.Length - 1; i >= 0; i--)
+				if (!forms[i].IsDisposed && forms[i].Visible == shown && (shown || forms[i].GetType().Name.StartsWith("VDM")))
+					return forms[i];
+			return null;
+		}
+
 		/// <summary>
 		/// Waits for the message box whose text holds part, answers it with the button of that
 		/// text (or closes it when button is null) and returns its whole text.
@@ -166,7 +243,7 @@ namespace VDM.Tests
 			return text;
 		}
 
-		/// <summary>Waits for the open form whose Text is title, or null past the time limit.</summary>
+		/// <summary>Waits for the open form whose Text is title.</summary>
 		public static Form Open(string title)
 		{
 			Form found = null;
