@@ -63,12 +63,18 @@ namespace VDM.Tests
 						typeof(VDMclientForm).GetField("locked", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(f, false);
 						((VDMclientForm)f).LI_Default.AutoLogin = false;
 					});
-			Ui.CloseAll();
-			Ui.Kill("cetsc.exe");
-			if (broker != null)
-				broker.Kill();
-			File.Delete(dataFile);
-			File.Delete(settingsFile);
+			try
+			{
+				Ui.CloseAll();
+			}
+			finally
+			{
+				Ui.Kill("cetsc.exe");
+				if (broker != null)
+					broker.Kill();
+				File.Delete(dataFile);
+				File.Delete(settingsFile);
+			}
 		}
 
 		public static Form Start(params string[] args)

@@ -59,23 +59,32 @@ namespace VDM.Tests
 			return Process.Start(info);
 		}
 
-		public Form Form;
+		Form form;
 		Thread thread;
+		ManualResetEvent ready = new ManualResetEvent(false);
 
 		public Ui(Func<Form> create)
 		{
-			ManualResetEvent ready = new ManualResetEvent(false);
 			thread = new Thread(delegate ()
 			{
-				Form = create();
+				form = create();
 				ready.Set();
-				if (!Form.IsDisposed)
-					Application.Run(Form);
+				if (!form.IsDisposed)
+					Application.Run(form);
 			});
 			thread.IsBackground = true;
 			thread.Start();
 			running.Add(this);
-			Assert.True(ready.WaitOne(30000), "the form was not created");
+		}
+
+		/// <summary>The form, once its constructor (which may ask something first) has returned.</summary>
+		public Form Form
+		{
+			get
+			{
+				Assert.True(ready.WaitOne(30000), "the form was not created");
+				return form;
+			}
 		}
 
 		public bool Ended { get { return thread.Join(0); } }
@@ -89,12 +98,37 @@ namespace VDM.Tests
 
 		public static void On(Form form, Action action)
 		{
-			form.Invoke(action);
+			On(form, delegate { action(); return true; });
 		}
 
+		/// <summary>Runs get on the form's thread, failing (not hanging) when a dialog holds it.</summary>
 		public static T On<T>(Form form, Func<T> get)
 		{
-			return (T)form.Invoke(get);
+			T result = default(T);
+			Exception error = null;
+			bool done = false;
+			form.BeginInvoke((Action)delegate
+			{
+				try { result = get(); }
+				catch (Exception e) { error = e; }
+				done = true;
+			});
+			Until(delegate { return done; }, "the window's thread (" + Dialogs() + ")");
+			if (error != null)
+				throw new TargetInvocationException(error);
+			return result;
+		}
+
+		static string Dialogs()
+		{
+			string shown = "";
+			foreach (Form f in OpenForms())
+			{
+				FieldInfo text = f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
+				if (text != null && f.Visible)
+					shown += text.GetValue(f) + "; ";
+			}
+			return shown;
 		}
 
 		/// <summary>Clicks without waiting, as a click may open a dialog that waits for an answer.</summary>
@@ -158,7 +192,7 @@ namespace VDM.Tests
 			{
 				Form[] forms = new Form[Application.OpenForms.Count];
 				((System.Collections.ICollection)Application.OpenForms).CopyTo(forms, 0);
-				return forms;
+				return Array.FindAll(forms, delegate (Form f) { return !ended.Contains(f); });
 			}
 			catch (ArgumentException)
 			{
@@ -166,6 +200,7 @@ namespace VDM.Tests
 			}
 		}
 
+		static System.Collections.Generic.List<Form> ended = new System.Collections.Generic.List<Form>();
 		static System.Collections.Generic.List<Ui> running = new System.Collections.Generic.List<Ui>();
 
 		/// <summary>
@@ -174,6 +209,7 @@ namespace VDM.Tests
 		/// </summary>
 		public static void CloseAll()
 		{
+			string unanswered = Dialogs();
 			Until(delegate
 			{
 				bool busy = false;
@@ -197,6 +233,9 @@ namespace VDM.Tests
 			}
 			Until(delegate { return running.TrueForAll(delegate (Ui ui) { return ui.Ended; }); }, "the windows to close");
 			running.Clear();
+			// Forms whose thread ended with another form (the list when the client exits) stay listed.
+			ended.AddRange(OpenForms());
+			Assert.True(unanswered == "", "unexpected message: " + unanswered);
 		}
 
 		/// <summary>The newest open form that is shown (or else one that is hidden), or null.</summary>

@@ -11,7 +11,7 @@ namespace VDM.Tests
 	{
 		public const string CONNECTIONS = @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\WBT\Clients\Registration\VDM\Connections";
 
-		static Ui NewWizard(params string[] args)
+		internal static Ui NewWizard(params string[] args)
 		{
 			Ui ui = new Ui(delegate { return new VDMwizard(args); });
 			Ui.Until(delegate { return ui.Ended || ui.Form.IsHandleCreated && Ui.On(ui.Form, delegate { return ui.Form.Visible; }); }, "the wizard");
