@@ -70,7 +70,7 @@ namespace VDM.Tests
 			finally
 			{
 				Ui.Kill("cetsc.exe");
-				if (broker != null)
+				if (broker != null && !broker.HasExited)
 					broker.Kill();
 				File.Delete(dataFile);
 				File.Delete(settingsFile);
