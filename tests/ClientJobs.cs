@@ -51,6 +51,8 @@ namespace VDM.Tests
 			Assert.Equal("alice", Ui.GetText(main, "textBoxUser"));
 			Assert.False(Get(main, delegate { return Ui.Find<TextBox>(main, "textBoxServer").Enabled; }));
 			Assert.False(Get(main, delegate { return Ui.Find<Button>(main, "buttonSettings").Visible; }));
+			Ui.Type(main, "textBoxUser", "x");   // the window takes keys
+			Ui.Until(delegate { return Ui.GetText(main, "textBoxUser").Contains("x"); }, "the typed key");
 		}
 
 		[Fact]

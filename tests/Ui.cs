@@ -137,6 +137,18 @@ namespace VDM.Tests
 			form.BeginInvoke((Action)delegate { Find<Button>(form, button).PerformClick(); });
 		}
 
+		/// <summary>Clicks into the control and types text on the X display, as a user does.</summary>
+		public static void Type(Form form, string control, string text)
+		{
+			System.Drawing.Point at = On(form, delegate
+			{
+				Control c = Find<Control>(form, control);
+				return c.PointToScreen(new System.Drawing.Point(c.Width / 2, c.Height / 2));
+			});
+			Process xdotool = Process.Start("xdotool", "mousemove " + at.X + " " + at.Y + " click 1 sleep 0.3 type " + text);
+			xdotool.WaitForExit();
+		}
+
 		/// <summary>The ids of the running processes whose command line holds part.</summary>
 		public static int[] Processes(string part)
 		{
