@@ -91,14 +91,9 @@ namespace VDM.Tests
 			return Start("-f", settingsFile);
 		}
 
-		public static T Get<T>(Form form, Func<T> get)
-		{
-			return Ui.On(form, get);
-		}
-
 		public static bool Shows(Form form, string panel)
 		{
-			return Get(form, delegate { return form.Enabled && Ui.Find<Panel>(form, panel).Visible; });
+			return Ui.On(form, delegate { return form.Enabled && Ui.Find<Panel>(form, panel).Visible; });
 		}
 
 		/// <summary>Waits for the screen that panel shows, with its Login button.</summary>
@@ -132,7 +127,7 @@ namespace VDM.Tests
 
 		public static string Status(Form list, int row)
 		{
-			return Get(list, delegate { return Desktops(list).Items[row].SubItems[1].Text; });
+			return Ui.On(list, delegate { return Desktops(list).Items[row].SubItems[1].Text; });
 		}
 
 		public static void Connect(Form list, int row)

@@ -25,7 +25,7 @@ namespace VDM.Tests
 			Assert.Equal("alice", Ui.GetText(main, "textBoxUser"));
 			Assert.Equal("secret1", Ui.GetText(main, "textBoxPass"));
 			Assert.Equal("CORP", Ui.GetText(main, "comboBoxDomains"));
-			Assert.True(Get(main, delegate { return Ui.Find<Button>(main, "buttonSettings").Visible; }));
+			Assert.True(Ui.On(main, delegate { return Ui.Find<Button>(main, "buttonSettings").Visible; }));
 			Ui.CloseAll();
 
 			// Settings is for the thin client's Administrator alone.
@@ -34,7 +34,7 @@ namespace VDM.Tests
 			try
 			{
 				main = Start();
-				Assert.False(Get(main, delegate { return Ui.Find<Button>(main, "buttonSettings").Visible; }));
+				Assert.False(Ui.On(main, delegate { return Ui.Find<Button>(main, "buttonSettings").Visible; }));
 			}
 			finally
 			{
@@ -49,8 +49,8 @@ namespace VDM.Tests
 			Form main = StartFromFile("server=" + Server + "\nusername=alice\npassword=secret1\ndomain=CORP\n");
 			WaitFor(main, "panelUserLogin");
 			Assert.Equal("alice", Ui.GetText(main, "textBoxUser"));
-			Assert.False(Get(main, delegate { return Ui.Find<TextBox>(main, "textBoxServer").Enabled; }));
-			Assert.False(Get(main, delegate { return Ui.Find<Button>(main, "buttonSettings").Visible; }));
+			Assert.False(Ui.On(main, delegate { return Ui.Find<TextBox>(main, "textBoxServer").Enabled; }));
+			Assert.False(Ui.On(main, delegate { return Ui.Find<Button>(main, "buttonSettings").Visible; }));
 			Ui.Type(main, "textBoxUser", "x");   // the window takes keys
 			Ui.Until(delegate { return Ui.GetText(main, "textBoxUser").Contains("x"); }, "the typed key");
 		}
@@ -64,7 +64,7 @@ namespace VDM.Tests
 			WaitFor(main, "panelUserLogin");
 			Assert.Equal("alice", Ui.GetText(main, "textBoxUser"));
 			Assert.Equal("secret1", Ui.GetText(main, "textBoxPass"));   // as the wizard saved it
-			Assert.False(Get(main, delegate { return Ui.Find<TextBox>(main, "textBoxServer").Enabled; }));
+			Assert.False(Ui.On(main, delegate { return Ui.Find<TextBox>(main, "textBoxServer").Enabled; }));
 		}
 
 		[Fact]
@@ -73,18 +73,18 @@ namespace VDM.Tests
 			Broker(DATA);
 			Form main = Next();
 			WaitFor(main, "panelUserLogin");
-			Assert.Equal(new object[] { "CORP", "LAB" }, Get(main, delegate
+			Assert.Equal(new object[] { "CORP", "LAB" }, Ui.On(main, delegate
 			{
 				ComboBox domains = Ui.Find<ComboBox>(main, "comboBoxDomains");
 				object[] items = new object[domains.Items.Count];
 				domains.Items.CopyTo(items, 0);
 				return items;
 			}));
-			Assert.False(Get(main, delegate { return Ui.Find<TextBox>(main, "textBoxServer").Enabled; }));
+			Assert.False(Ui.On(main, delegate { return Ui.Find<TextBox>(main, "textBoxServer").Enabled; }));
 
 			Ui.Click(main, "buttonBack");
 			Ui.Until(delegate { return Ui.GetText(main, "buttonNext") == "Next >" && !Shows(main, "panelUserLogin"); }, "the first screen");
-			Assert.True(Get(main, delegate { return Ui.Find<TextBox>(main, "textBoxServer").Enabled; }));
+			Assert.True(Ui.On(main, delegate { return Ui.Find<TextBox>(main, "textBoxServer").Enabled; }));
 		}
 
 		[Fact]
@@ -122,9 +122,9 @@ namespace VDM.Tests
 			Ui.SetText(main, "textBoxPass", "secret1");
 			Ui.Click(main, "buttonNext");
 			Form list = Ui.Open(LIST);
-			Assert.Equal(2, Get(list, delegate { return Desktops(list).Items.Count; }));
-			Assert.Equal("Alice Desktop", Get(list, delegate { return Desktops(list).Items[0].Text; }));
-			Assert.Equal("Alice Lab", Get(list, delegate { return Desktops(list).Items[1].Text; }));
+			Assert.Equal(2, Ui.On(list, delegate { return Desktops(list).Items.Count; }));
+			Assert.Equal("Alice Desktop", Ui.On(list, delegate { return Desktops(list).Items[0].Text; }));
+			Assert.Equal("Alice Lab", Ui.On(list, delegate { return Desktops(list).Items[1].Text; }));
 			Assert.Equal("Not Connected", Status(list, 0));
 		}
 
@@ -143,7 +143,7 @@ namespace VDM.Tests
 			Ui.Click(change, "buttonOK");
 			Ui.Answer("Your password has been changed successfully!", null);
 			Form list = Ui.Open(LIST);
-			Assert.Equal("Bob Desktop", Get(list, delegate { return Desktops(list).Items[0].Text; }));
+			Assert.Equal("Bob Desktop", Ui.On(list, delegate { return Desktops(list).Items[0].Text; }));
 		}
 
 		[Fact]
@@ -161,7 +161,7 @@ namespace VDM.Tests
 
 			Ui.Kill("cetsc.exe");   // the session ends
 			Ui.Until(delegate { return Status(list, 1) == "Not Connected"; }, "Not Connected");
-			Assert.True(Get(list, delegate { return list.Visible; }));   // log-off mode 0: the list stays
+			Assert.True(Ui.On(list, delegate { return list.Visible; }));   // log-off mode 0: the list stays
 		}
 
 		[Fact]
@@ -175,7 +175,7 @@ namespace VDM.Tests
 			Ui.Click(main, "buttonNext");
 			Form list = Ui.Open(LIST);
 			Ui.Click(list, "buttonLogout");
-			Ui.Until(delegate { return list.IsDisposed && Get(main, delegate { return main.Visible; }) && Ui.GetText(main, "buttonNext") == "Next >"; }, "the first screen");
+			Ui.Until(delegate { return list.IsDisposed && Ui.On(main, delegate { return main.Visible; }) && Ui.GetText(main, "buttonNext") == "Next >"; }, "the first screen");
 
 			Ui.CloseAll();
 			main = LogIn("alice", "secret1");
@@ -199,27 +199,27 @@ namespace VDM.Tests
 			Form main = Start();
 			Ui.Click(main, "buttonSettings");
 			Form settings = Ui.Open("Client Settings");
-			Assert.False(Get(settings, delegate { return Ui.Find<Button>(settings, "buttonApply").Enabled; }));
+			Assert.False(Ui.On(settings, delegate { return Ui.Find<Button>(settings, "buttonApply").Enabled; }));
 			Ui.SetText(settings, "textBoxServer", Server);
 			Ui.SetText(settings, "textBoxUsername", "alice");
 			Ui.SetText(settings, "textBoxPassword", "secret1");
 			Ui.SetText(settings, "textBoxDomain", "CORP");
 			Ui.Click(settings, "buttonApply");
-			Ui.Until(delegate { return !Get(settings, delegate { return Ui.Find<Button>(settings, "buttonApply").Enabled; }); }, "Apply");
+			Ui.Until(delegate { return !Ui.On(settings, delegate { return Ui.Find<Button>(settings, "buttonApply").Enabled; }); }, "Apply");
 			Assert.Equal(Server, Registry.GetValue(SETTINGS, "server", null));
 			Assert.Equal("\u00e6\u012f\u018c\u023a\u025e\u032c\u0188", Registry.GetValue(SETTINGS, "password", null));
 			Assert.Equal(Server, Ui.GetText(main, "textBoxServer"));   // the login window follows
 
 			Ui.On(settings, delegate { Ui.Find<ComboBox>(settings, "comboBoxScreen").SelectedIndex = 2; });
 			Ui.Click(settings, "buttonOK");
-			Ui.Until(delegate { return !Get(settings, delegate { return settings.Visible; }); }, "OK to close the settings");
+			Ui.Until(delegate { return !Ui.On(settings, delegate { return settings.Visible; }); }, "OK to close the settings");
 			Assert.Equal("2", Registry.GetValue(SETTINGS, "ScreenMode", null));
 
 			Ui.Click(main, "buttonSettings");
 			settings = Ui.Open("Client Settings");
 			Ui.SetText(settings, "textBoxUsername", "mallory");
 			Ui.Click(settings, "buttonCancel");
-			Ui.Until(delegate { return !Get(settings, delegate { return settings.Visible; }); }, "Cancel to close the settings");
+			Ui.Until(delegate { return !Ui.On(settings, delegate { return settings.Visible; }); }, "Cancel to close the settings");
 			Assert.Equal("alice", Registry.GetValue(SETTINGS, "username", null));
 
 			Ui.CloseAll();
