@@ -39,17 +39,11 @@ namespace VDM.Tests
 			// the programs run from it; then the thin client's values, as its setup step writes them.
 			Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Registry);
 			Environment.CurrentDirectory = OutDir;
-			ThinClient("Administrator");
+			Mono("ThinClientSetup.exe", "Administrator").WaitForExit();
 		}
 
 		/// <summary>Runs the shared set-up above, once.</summary>
 		public static void Ready() {}
-
-		public static void ThinClient(string user)
-		{
-			Process setup = Mono("ThinClientSetup.exe", user);
-			setup.WaitForExit();
-		}
 
 		public static Process Mono(string exe, string args)
 		{
@@ -123,12 +117,16 @@ namespace VDM.Tests
 		{
 			string shown = "";
 			foreach (Form f in OpenForms())
-			{
-				FieldInfo text = f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
-				if (text != null && f.Visible)
-					shown += text.GetValue(f) + "; ";
-			}
+				if (MessageText(f) != null)
+					shown += MessageText(f) + "; ";
 			return shown;
+		}
+
+		/// <summary>The text of a shown message box, or null for any other form.</summary>
+		static string MessageText(Form f)
+		{
+			FieldInfo text = f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
+			return text != null && f.Visible ? (string)text.GetValue(f) : null;
 		}
 
 		/// <summary>Clicks without waiting, as a click may open a dialog that waits for an answer.</summary>
@@ -227,7 +225,7 @@ namespace VDM.Tests
 				bool busy = false;
 				foreach (Form f in OpenForms())
 				{
-					if (f.Visible && f.GetType().Name == "MessageBoxForm")
+					if (MessageText(f) != null)
 						f.BeginInvoke((Action)delegate { f.Close(); });
 					busy |= f.Visible && f.GetType().Name == "ProgressForm";
 				}
@@ -272,11 +270,10 @@ namespace VDM.Tests
 			{
 				foreach (Form f in OpenForms())
 				{
-					FieldInfo field = f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
-					if (field != null && f.Visible && ((string)field.GetValue(f)).Contains(part))
+					if (MessageText(f) != null && MessageText(f).Contains(part))
 					{
 						box = f;
-						text = (string)field.GetValue(f);
+						text = MessageText(f);
 					}
 				}
 				return box != null;
