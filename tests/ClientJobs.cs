@@ -59,11 +59,11 @@ namespace VDM.Tests
 		public void StartsLockedFromASavedConnection()
 		{
 			Broker(DATA);
-			WizardTests.SaveConnection("Locked", Server, "2.1");
+			WizardTests.SaveConnection("Locked", Server, "2.1", "密码1");
 			Form main = Start(WizardTests.CONNECTIONS + @"\Locked");
 			WaitFor(main, "panelUserLogin");
 			Assert.Equal("alice", Ui.GetText(main, "textBoxUser"));
-			Assert.Equal("secret1", Ui.GetText(main, "textBoxPass"));   // as the wizard saved it
+			Assert.Equal("密码1", Ui.GetText(main, "textBoxPass"));   // as the wizard saved it
 			Assert.False(Ui.On(main, delegate { return Ui.Find<TextBox>(main, "textBoxServer").Enabled; }));
 		}
 
@@ -211,6 +211,7 @@ namespace VDM.Tests
 			Assert.Equal(Server, Ui.GetText(main, "textBoxServer"));   // the login window follows
 
 			Ui.On(settings, delegate { Ui.Find<ComboBox>(settings, "comboBoxScreen").SelectedIndex = 2; });
+			Ui.SetText(settings, "textBoxPassword", "密码1");
 			Ui.Click(settings, "buttonOK");
 			Ui.Until(delegate { return !Ui.On(settings, delegate { return settings.Visible; }); }, "OK to close the settings");
 			Assert.Equal("2", Registry.GetValue(SETTINGS, "ScreenMode", null));
@@ -224,7 +225,7 @@ namespace VDM.Tests
 
 			Ui.CloseAll();
 			main = Start();
-			Assert.Equal("secret1", Ui.GetText(main, "textBoxPass"));   // as the settings saved it
+			Assert.Equal("密码1", Ui.GetText(main, "textBoxPass"));   // as the settings saved it
 		}
 
 		[Fact]

@@ -19,14 +19,14 @@ namespace VDM.Tests
 		}
 
 		/// <summary>A new connection for alice, filled in and saved with OK.</summary>
-		internal static void SaveConnection(string name, string server, string brokerVersion)
+		internal static void SaveConnection(string name, string server, string brokerVersion, string password = "secret1")
 		{
 			Ui ui = NewWizard();
 			Form f = ui.Form;
 			Ui.SetText(f, "textBoxConnName", name);
 			Ui.SetText(f, "textBoxServer", server);
 			Ui.SetText(f, "textBoxUsername", "alice");
-			Ui.SetText(f, "textBoxPassword", "secret1");
+			Ui.SetText(f, "textBoxPassword", password);
 			Ui.SetText(f, "textBoxDomain", "CORP");
 			Ui.SetText(f, "textBoxBrokerVersion", brokerVersion);
 			Ui.On(f, delegate
@@ -43,7 +43,7 @@ namespace VDM.Tests
 		[Fact]
 		public void SavedConnectionIsWhatEditLoads()
 		{
-			SaveConnection("Office", "http://127.0.0.1:8080", "4.6");
+			SaveConnection("Office", "http://127.0.0.1:8080", "4.6", "密码1");   // encoded past 16 bits
 			Assert.Equal("-s \"Office\"", Registry.GetValue(CONNECTIONS + @"\Office", "StartCmdLineArgs", null));
 			Assert.Equal("VDMConWiz.exe", Registry.GetValue(CONNECTIONS + @"\Office", "StartExe", null));
 
@@ -51,7 +51,7 @@ namespace VDM.Tests
 			Form f = edit.Form;
 			Assert.Equal("http://127.0.0.1:8080", Ui.GetText(f, "textBoxServer"));
 			Assert.Equal("alice", Ui.GetText(f, "textBoxUsername"));
-			Assert.Equal("secret1", Ui.GetText(f, "textBoxPassword"));
+			Assert.Equal("密码1", Ui.GetText(f, "textBoxPassword"));
 			Assert.Equal("CORP", Ui.GetText(f, "textBoxDomain"));
 			Assert.Equal("4.6", Ui.GetText(f, "textBoxBrokerVersion"));
 			Assert.False(Ui.On(f, delegate { return Ui.Find<Control>(f, "textBoxConnName").Enabled; }));

@@ -454,8 +454,13 @@ namespace VDMClient
             string result = String.Empty;
             foreach(char a_char in chars)
             {
-                char encrypt = (char)(a_char * seed);
-                result = result + char.ToString(encrypt);
+                // A product that one char can't hold (past 16 bits, or a surrogate) is written as
+                // the code point 0x100000 + a_char instead, a surrogate pair.
+                int encrypt = a_char * seed;
+                if (encrypt > 0xFFFF || char.IsSurrogate((char)encrypt))
+                    result = result + char.ConvertFromUtf32(0x100000 + a_char);
+                else
+                    result = result + char.ToString((char)encrypt);
                 seed++;
             }
             return result;
@@ -465,9 +470,11 @@ namespace VDMClient
             char[] chars = encryptedText.ToCharArray();
             int seed = 2;
             string result = String.Empty;
-            foreach (char an_encrypted_char in chars)
+            for (int n = 0; n < chars.Length; n++)
             {
-                char decrypt = (char)(an_encrypted_char / seed);
+                char decrypt = (char)(chars[n] / seed);
+                if (char.IsSurrogatePair(encryptedText, n) && char.ConvertToUtf32(encryptedText, n) >= 0x100000)
+                    decrypt = (char)(char.ConvertToUtf32(encryptedText, n++) - 0x100000);
                 result = result + char.ToString(decrypt);
                 seed++;
             }

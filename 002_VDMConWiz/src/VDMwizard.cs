@@ -467,8 +467,13 @@ namespace VDMConWiz
 			string retstring=String.Empty;
 			foreach (char p in pass)
 			{
-				char c = (char)(p*i);
-				retstring += char.ToString(c);
+				// A product that one char can't hold (past 16 bits, or a surrogate) is written as
+				// the code point 0x100000 + p instead, a surrogate pair.
+				int c = p*i;
+				if (c > 0xFFFF || char.IsSurrogate((char)c))
+					retstring += char.ConvertFromUtf32(0x100000 + p);
+				else
+					retstring += char.ToString((char)c);
 				i += 1;
 			}
 
@@ -481,9 +486,11 @@ namespace VDMConWiz
 			char[] pass = encryptedText.ToCharArray();
 			int i = 2;
 			string retstring=String.Empty;
-			foreach (char p in pass)
+			for (int n = 0; n < pass.Length; n++)
 			{
-				char c = (char)(p/i);
+				char c = (char)(pass[n]/i);
+				if (char.IsSurrogatePair(encryptedText, n) && char.ConvertToUtf32(encryptedText, n) >= 0x100000)
+					c = (char)(char.ConvertToUtf32(encryptedText, n++) - 0x100000);
 				retstring += char.ToString(c);
 				i += 1;
 			}
