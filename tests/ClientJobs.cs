@@ -20,7 +20,10 @@ namespace VDM.Tests
 			Registry.SetValue(SETTINGS, "username", "alice");
 			Registry.SetValue(SETTINGS, "password", "\u00e6\u012f\u018c\u023a\u025e\u032c\u0188");   // secret1, encoded
 			Registry.SetValue(SETTINGS, "domain", "CORP");
+			Registry.SetValue(SETTINGS, "proxy", "127.0.0.1:3128");
+			Registry.SetValue(SETTINGS, "useIEproxy", "true");
 			Form main = Start();
+			Assert.Equal("", ((VDMclientForm)main).LI_Default.proxyAddress);   // the system's proxy, not the one typed
 			Assert.Equal(Server, Ui.GetText(main, "textBoxServer"));
 			Assert.Equal("alice", Ui.GetText(main, "textBoxUser"));
 			Assert.Equal("secret1", Ui.GetText(main, "textBoxPass"));

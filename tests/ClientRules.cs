@@ -20,10 +20,10 @@ namespace VDM.Tests
 		public void XmlClientEscapesAmpersandsKeepsTheCookieAndGivesUpAfterThreeTries()
 		{
 			HttpListener server = new HttpListener();
-			string url = "http://127.0.0.1:" + FreePort() + "/broker/xml";
-			server.Prefixes.Add(url.Substring(0, url.Length - "broker/xml".Length));
+			string url = "http://127.0.0.1:" + FreePort() + "/Broker/XML?Site=A";
+			server.Prefixes.Add(url.Substring(0, url.Length - "Broker/XML?Site=A".Length));
 			server.Start();
-			string cookieSent = null;
+			string cookieSent = null, pathSent = null;
 			int failures = 0;
 			Thread serving = new Thread(delegate ()
 			{
@@ -33,6 +33,7 @@ namespace VDM.Tests
 					byte[] body = new byte[0];
 					if (request == 0)
 					{
+						pathSent = c.Request.RawUrl;
 						c.Response.Headers.Add("Set-Cookie", "S=1; Path=/broker");
 						body = System.Text.Encoding.UTF8.GetBytes("<a>x & y &amp; z</a>");
 					}
@@ -52,6 +53,7 @@ namespace VDM.Tests
 			{
 				XMLclient xcl = new XMLclient();
 				Assert.Equal("<a>x &amp; y &amp; z</a>", xcl.resolve(url, "<broker/>"));
+				Assert.Equal("/Broker/XML?Site=A", pathSent);   // the address as given
 				xcl.resolve(url, "<broker/>");
 				Assert.Equal("S=1; Path=/broker", cookieSent);
 				Exception e = Assert.ThrowsAny<Exception>(delegate { xcl.resolve(url, "<broker/>"); });

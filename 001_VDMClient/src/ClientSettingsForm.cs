@@ -433,10 +433,10 @@ namespace VDMClient
         {
             InitializeComponent();
             VCF = i_VCF;
-            // The Text and Checked assignments in init raise change events that enable Apply, so
-            // Apply is disabled again once init is done.
-            SAVED = true;
+            // The Text and Checked assignments in init raise change events that enable Apply and
+            // mark the form unsaved, so both are undone once init is done.
             init();
+            SAVED = true;
             buttonApply.Enabled = false;
         }
 
@@ -582,10 +582,11 @@ namespace VDMClient
                 }
 
                 // The proxy text is written to the registry whatever the checkbox state, but
-                // LI_Default.proxyAddress is updated only when the IE proxy is not used.
+                // LI_Default.proxyAddress takes it only when the IE proxy is not used.
                 if (checkBoxUseIEproxy.Checked)
                 {
                     Registry.SetValue(REGISTRY_CONFIG_ROOT, "useIEproxy", "true");
+                    VCF.LI_Default.proxyAddress = "";
                 }
                 else
                 {

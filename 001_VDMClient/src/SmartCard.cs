@@ -50,6 +50,8 @@ namespace VDMClient
 
 		private	uint	u_hCard;
 
+		private	uint	u_hContext;
+
 		public SmartCard()
 		{
 			u_hCard = 0;
@@ -63,8 +65,8 @@ namespace VDMClient
 
 		/// <summary>
 		/// Drops any earlier card handle, then opens a system-scope context and connects to the
-		/// first listed reader. Returns true only if that connect succeeded. The context is always
-		/// released, and only the card handle is kept.
+		/// first listed reader. Returns true only if that connect succeeded. The context is kept with
+		/// the card handle, which it owns, and released by Disconnect.
 		/// </summary>
 		public bool Connect()
 		{
@@ -114,6 +116,7 @@ namespace VDMClient
 						if (Status == 0)
 						{
 							u_hCard = (uint) Marshal.ReadInt32(pCard);
+							u_hContext = hContext;
 							result = true;
 						}
 						Marshal.FreeHGlobal(pCard);
@@ -122,7 +125,8 @@ namespace VDMClient
 					Marshal.FreeHGlobal(pReader);
 				}
 				// Cleanup
-				Status = SCardReleaseContext(hContext);
+				if (!result)
+					Status = SCardReleaseContext(hContext);
 			}
 			Marshal.FreeHGlobal(pContext);
 			return result;
@@ -135,11 +139,15 @@ namespace VDMClient
                 // The return code is ignored and exceptions are swallowed, so this can run before
                 // any successful Connect.
                 SCardDisconnect(u_hCard, SCARD_LEAVE_CARD);
+                if (u_hContext != 0)
+                    SCardReleaseContext(u_hContext);
             }
             catch (Exception)
             {
                
             }
+            u_hCard = 0;
+            u_hContext = 0;
 
 		}
 	}

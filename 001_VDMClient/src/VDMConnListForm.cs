@@ -430,6 +430,7 @@ namespace VDMClient
 				string response = "";
 				string URL = this.VCF.LI_Active.server + this.VCF.LI_Default.brokersURL;
 
+				this.Enabled = false;   // the selection stays until the answer is handled
 				this.PF.Show();
 				this.PF.labelSpMsg.Text = "Waiting for VM to be ready.";
 
@@ -551,7 +552,8 @@ namespace VDMClient
 				{
 					foreach(ConnectionDetails connDetail in ActiveConnections)
 					{
-						connDetail.connProc.Kill();
+						if (!connDetail.connProc.HasExited)
+							connDetail.connProc.Kill();
 						connDetail.connProc.Close();
 					}
 				}
@@ -623,7 +625,8 @@ namespace VDMClient
 
                 Marshal.FreeHGlobal(CipherDataPtr);
             } catch (Exception) {
-                // do nothing
+                // do nothing but free the buffer
+                Marshal.FreeHGlobal(CipherDataPtr);
             }
 
             return encryptedstr.ToUpper();
@@ -660,13 +663,14 @@ namespace VDMClient
 
 		private void writeRDPconnFileAndLaunch(ConnectionDetails ActiveConn)
 		{
+            StreamWriter output = null;
             try 
             {
                 // Create RDP connection file
                 String fileName     = "\\rdpconn_" + ActiveConn.index + ".rdp";
                 Screen scr          = System.Windows.Forms.Screen.PrimaryScreen;
                 Rectangle rect      = scr.Bounds;
-                StreamWriter output = new StreamWriter(fileName, false, System.Text.Encoding.Unicode);
+                output              = new StreamWriter(fileName, false, System.Text.Encoding.Unicode);
 
                 if (VCF.RDPVersion == "5.5") 
                 {
@@ -784,6 +788,11 @@ namespace VDMClient
             }
             catch(Exception e)
             {
+                try {
+                    if (output != null)
+                        output.Close();
+                } catch (Exception) {
+                }
                 MessageBox.Show("ERROR: Cannot write connection file\r\n\r\n" + e.Message);
                 return;
 			}
@@ -854,6 +863,7 @@ namespace VDMClient
 							this.ActiveConnections.RemoveAt(i);
 							CD = null;
 							iMax--;
+							i--;   // the next session has moved to this index
 							if ((VCF.LI_Default.LogoffMode == 1)  && (iMax == 0)){ //Single port mode, if no active connection left, logoff
 								try {
 									this.Close();

@@ -440,7 +440,7 @@ namespace VDMClient
             {
                 initDefaultFromRegistry( null );
                 string current_user = (string)Registry.GetValue("HKEY_LOCAL_MACHINE\\Software\\IXVEVO\\WBT\\USERS", "Current", "");
-                if (current_user.ToLower() != "administrator")
+                if (current_user == null || current_user.ToLower() != "administrator")
                 {
                     buttonSettings.Visible = false;
                     locked = true;
@@ -529,11 +529,11 @@ namespace VDMClient
                         }
                         if ( line_part[0].ToLower() == "logoffmode" && line_part.Length > 1)
                         {
-                            LI_Default.LogoffMode = int.Parse( line_part[1] );
+                            int.TryParse( line_part[1], out LI_Default.LogoffMode );
                         }
                         if ( line_part[0].ToLower() == "screenmode" && line_part.Length > 1)
                         {
-                            LI_Default.ScreenMode = int.Parse( line_part[1] );
+                            int.TryParse( line_part[1], out LI_Default.ScreenMode );
                         }
                         if (line_part[0].ToLower() == "proxy" && line_part.Length > 1)
                         {
@@ -593,7 +593,7 @@ namespace VDMClient
 								if (useIEproxy != null)
 								{
 									if (useIEproxy == "true")
-		                   System.Diagnostics.Debug.WriteLine(System.Net.WebRequest.DefaultWebProxy.GetProxy(new Uri("https://"+LI_Default.server+"/broker/xml")));
+		                   LI_Default.proxyAddress = "";    // no proxy of its own: requests take the system's (IE) proxy
 								}
 								//------------------------------
 								if ((LI_Default.broker_version = (string)Registry.GetValue(RegConfigPath, "brokerVersion", "4.6" )) == null)
@@ -652,7 +652,7 @@ namespace VDMClient
                     LI_Default.ScreenMode = 0;
                 }
                 else
-                    LI_Default.ScreenMode = int.Parse( screen_mode );
+                    int.TryParse( screen_mode, out LI_Default.ScreenMode );
                 string logoffmode = (string)Registry.GetValue(RegConfigPath, "LogoffMode", "0" );
                 if (logoffmode == null || logoffmode.Length == 0)
                 {
@@ -660,7 +660,7 @@ namespace VDMClient
                     LI_Default.LogoffMode = 0;
                 }
                 else
-                    LI_Default.LogoffMode = int.Parse( logoffmode );
+                    int.TryParse( logoffmode, out LI_Default.LogoffMode );
 
                 if (LI_Default.broker_version.Length < 1)
                     LI_Default.broker_version = "4.6";
@@ -872,6 +872,8 @@ namespace VDMClient
             }
             MessageBox.Show("RSA SecurID feature is not supported on this View Client\n");
             this.Close();
+            if (this.IsDisposed)
+                return;
             panelUserLogin.Visible = false;
             panelPINLogin.Visible = true;
             panelDisclaimer.Visible = false;

@@ -61,7 +61,8 @@ namespace VDMClient
 			{
 				if(newXMLstring[i] == '&')
 				{
-					if(newXMLstring[i+1] != 'a' ||
+					if(i + 4 >= newXMLstring.Length ||
+						newXMLstring[i+1] != 'a' ||
 						newXMLstring[i+2] != 'm' || 
 						newXMLstring[i+3] != 'p' || 
 						newXMLstring[i+4] != ';')
@@ -106,20 +107,19 @@ namespace VDMClient
 			string webAddress;
 			Stream writeStm = null;
 
-			// The whole address, path included, is lower-cased before the scheme check and before
-			// use.
-			webAddress = sURL.ToLower();
+			// The scheme is found whatever its case; the address itself is used as given.
+			webAddress = sURL;
 			string XMLcode = i_XMLcode;
 
 			try
 			{
 				iLine = 10;
 				
-				if(webAddress.IndexOf("https://") > -1)
+				if(webAddress.ToLower().IndexOf("https://") > -1)
 				{
 					iLine = 11;
 				}
-				else if(webAddress.IndexOf("http://") <= -1)
+				else if(webAddress.ToLower().IndexOf("http://") <= -1)
 				{
 					webAddress = "http://" + webAddress;
 				}
@@ -280,9 +280,12 @@ namespace VDMClient
 				// A success resets the shared failure count.
 				fail = 0;
 			}			
-			catch
+			catch(Exception e)
 			{
-				// Any exception is swallowed and counted; the retry is decided below.
+				// Any exception is swallowed and counted; the retry is decided below. An HTTP error
+				// status comes with a response, closed here to free its connection.
+				if(e is WebException && ((WebException)e).Response != null)
+					((WebException)e).Response.Close();
 				fail++;
 			}
 			finally
