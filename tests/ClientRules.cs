@@ -163,7 +163,7 @@ namespace VDM.Tests
 
 			WizardTests.SaveConnection("Old", "", "2.1");
 			Assert.Equal("2.0", Registry.GetValue(WizardTests.CONNECTIONS + @"\Old\settings", "brokerVersion", null));
-			Assert.Equal("2.1", Ui.GetText(WizardTests.NewWizard("-e", "Old").Form, "textBoxBrokerVersion"));
+			Assert.Equal("2.1", Ui.GetText(WizardTests.NewWizard("-e", "Old").Form, "comboBoxBrokerVersion"));
 			WizardTests.SaveConnection("Odd", "", "5.0");
 			Assert.Equal("1.0", Registry.GetValue(WizardTests.CONNECTIONS + @"\Odd\settings", "brokerVersion", null));
 		}

@@ -28,7 +28,7 @@ namespace VDM.Tests
 			Ui.SetText(f, "textBoxUsername", "alice");
 			Ui.SetText(f, "textBoxPassword", password);
 			Ui.SetText(f, "textBoxDomain", "CORP");
-			Ui.SetText(f, "textBoxBrokerVersion", brokerVersion);
+			Ui.SetText(f, "comboBoxBrokerVersion", brokerVersion);
 			Ui.On(f, delegate
 			{
 				Ui.Find<CheckBox>(f, "checkBoxSecure").Checked = false;
@@ -53,7 +53,7 @@ namespace VDM.Tests
 			Assert.Equal("alice", Ui.GetText(f, "textBoxUsername"));
 			Assert.Equal("密码1", Ui.GetText(f, "textBoxPassword"));
 			Assert.Equal("CORP", Ui.GetText(f, "textBoxDomain"));
-			Assert.Equal("4.6", Ui.GetText(f, "textBoxBrokerVersion"));
+			Assert.Equal("4.6", Ui.GetText(f, "comboBoxBrokerVersion"));
 			Assert.False(Ui.On(f, delegate { return Ui.Find<Control>(f, "textBoxConnName").Enabled; }));
 			Assert.Equal(1, Ui.On(f, delegate { return Ui.Find<ComboBox>(f, "comboBoxScreen").SelectedIndex; }));
 			Assert.True(Ui.On(f, delegate { return Ui.Find<RadioButton>(f, "radioButtonExit").Checked; }));

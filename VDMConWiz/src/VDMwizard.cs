@@ -42,7 +42,7 @@ namespace VDMConWiz
 		private System.Windows.Forms.TextBox textBoxConnName;
 		private System.Windows.Forms.Label labelConnName;
 		private System.Windows.Forms.CheckBox checkBoxUseIEproxy;
-		private System.Windows.Forms.ComboBox textBoxBrokerVersion;
+		private System.Windows.Forms.ComboBox comboBoxBrokerVersion;
 		private System.Windows.Forms.TabPage tabPageSession;
 		private System.Windows.Forms.RadioButton radioButtonExit;
 		private System.Windows.Forms.RadioButton radioButtonLogout;
@@ -65,7 +65,7 @@ namespace VDMConWiz
 			//
 			InitializeComponent();
 
-			textBoxBrokerVersion.Text = "4.6";
+			comboBoxBrokerVersion.Text = "4.6";
 			comboBoxScreen.SelectedIndex = 0;
 
             // Check to see if we are editing, deleting, or starting a connection
@@ -115,7 +115,7 @@ namespace VDMConWiz
 			this.comboBoxScreen = new System.Windows.Forms.ComboBox();
 			this.labelScreen = new System.Windows.Forms.Label();
 			this.tabPageAdvanced = new System.Windows.Forms.TabPage();
-			this.textBoxBrokerVersion = new System.Windows.Forms.ComboBox();
+			this.comboBoxBrokerVersion = new System.Windows.Forms.ComboBox();
 			this.checkBoxUseIEproxy = new System.Windows.Forms.CheckBox();
 			this.textBoxProxy = new System.Windows.Forms.TextBox();
 			this.labelProxy = new System.Windows.Forms.Label();
@@ -329,7 +329,7 @@ namespace VDMConWiz
 			// 
 			// tabPageAdvanced
 			// 
-			this.tabPageAdvanced.Controls.Add(this.textBoxBrokerVersion);
+			this.tabPageAdvanced.Controls.Add(this.comboBoxBrokerVersion);
 			this.tabPageAdvanced.Controls.Add(this.checkBoxUseIEproxy);
 			this.tabPageAdvanced.Controls.Add(this.textBoxProxy);
 			this.tabPageAdvanced.Controls.Add(this.labelProxy);			
@@ -341,19 +341,19 @@ namespace VDMConWiz
 			this.tabPageAdvanced.Size = new System.Drawing.Size(349, 155);
 			this.tabPageAdvanced.Text = "Advanced";
 			// 
-			// textBoxBrokerVersion
+			// comboBoxBrokerVersion
 			// 
-			this.textBoxBrokerVersion.Items.Add("4.6");
-			this.textBoxBrokerVersion.Items.Add("4.5");
-			this.textBoxBrokerVersion.Items.Add("4.0");
-			this.textBoxBrokerVersion.Items.Add("3.1");
-			this.textBoxBrokerVersion.Items.Add("3.0");
-			this.textBoxBrokerVersion.Items.Add("2.1");
-			this.textBoxBrokerVersion.Items.Add("2.0");
-			this.textBoxBrokerVersion.Location = new System.Drawing.Point(92, 56);
-			this.textBoxBrokerVersion.Name = "textBoxBrokerVersion";
-			this.textBoxBrokerVersion.Size = new System.Drawing.Size(248, 23);
-			this.textBoxBrokerVersion.TabIndex = 1;
+			this.comboBoxBrokerVersion.Items.Add("4.6");
+			this.comboBoxBrokerVersion.Items.Add("4.5");
+			this.comboBoxBrokerVersion.Items.Add("4.0");
+			this.comboBoxBrokerVersion.Items.Add("3.1");
+			this.comboBoxBrokerVersion.Items.Add("3.0");
+			this.comboBoxBrokerVersion.Items.Add("2.1");
+			this.comboBoxBrokerVersion.Items.Add("2.0");
+			this.comboBoxBrokerVersion.Location = new System.Drawing.Point(92, 56);
+			this.comboBoxBrokerVersion.Name = "comboBoxBrokerVersion";
+			this.comboBoxBrokerVersion.Size = new System.Drawing.Size(248, 23);
+			this.comboBoxBrokerVersion.TabIndex = 1;
 			// 
 			// checkBoxUseIEproxy
 			// 
@@ -518,10 +518,10 @@ namespace VDMConWiz
 			{
 				string strKeyPath = CONN_REGISTRY_ROOT +"\\"+ textBoxConnName.Text +"\\"+"settings";
 
-				string tstr = (string)Registry.GetValue(strKeyPath, "server", "");
+				string server = (string)Registry.GetValue(strKeyPath, "server", "");
 				
-				if (tstr!=null) 
-					textBoxServer.Text=tstr;
+				if (server!=null) 
+					textBoxServer.Text=server;
 				else
 					Registry.SetValue(strKeyPath, "server", ""); 
 
@@ -537,65 +537,65 @@ namespace VDMConWiz
 
 				textBoxUsername.Text = (string)Registry.GetValue(strKeyPath, "username", "");
 
-				string tstr1 = (string)Registry.GetValue(strKeyPath, "password", "");
+				string password = (string)Registry.GetValue(strKeyPath, "password", "");
 
-				textBoxPassword.Text = DecryptString(tstr1);
+				textBoxPassword.Text = DecryptString(password);
 			
 				textBoxDomain.Text = (string)Registry.GetValue(strKeyPath, "domain", "");
 
-				string tstr2 = (string)Registry.GetValue(strKeyPath, "autologin", "false");
-				if (tstr2 != null)
+				string autologin = (string)Registry.GetValue(strKeyPath, "autologin", "false");
+				if (autologin != null)
 				{
-					if (tstr2 == "true") 
+					if (autologin == "true") 
 						checkBoxAutologin.Checked = true;
 				}//end if
 
 				textBoxBrokersURL.Text = (string)Registry.GetValue(strKeyPath, "brokersURL", "/broker/xml");
 				
-				string tstr3 = (string)Registry.GetValue(strKeyPath, "brokerVersion", "4.6");
+				string brokerVersion = (string)Registry.GetValue(strKeyPath, "brokerVersion", "4.6");
 
-				if (tstr3 == "4.6") 
-					textBoxBrokerVersion.Text = "4.6";
-				else if (tstr3 == "4.5") 
-					textBoxBrokerVersion.Text = "4.5";
-				else if (tstr3 == "4.0") 
-					textBoxBrokerVersion.Text = "4.0";
-				else if (tstr3 == "3.1") 
-					textBoxBrokerVersion.Text = "3.1";
-				else if (tstr3 == "3.0") 
-					textBoxBrokerVersion.Text = "3.0";
-				else if (tstr3 == "2.0") 
-					textBoxBrokerVersion.Text = "2.1";
+				if (brokerVersion == "4.6") 
+					comboBoxBrokerVersion.Text = "4.6";
+				else if (brokerVersion == "4.5") 
+					comboBoxBrokerVersion.Text = "4.5";
+				else if (brokerVersion == "4.0") 
+					comboBoxBrokerVersion.Text = "4.0";
+				else if (brokerVersion == "3.1") 
+					comboBoxBrokerVersion.Text = "3.1";
+				else if (brokerVersion == "3.0") 
+					comboBoxBrokerVersion.Text = "3.0";
+				else if (brokerVersion == "2.0") 
+					comboBoxBrokerVersion.Text = "2.1";
 				else 
-					textBoxBrokerVersion.Text = "2.0";
+					comboBoxBrokerVersion.Text = "2.0";
 				
 
 				textBoxProxy.Text = (string)Registry.GetValue(strKeyPath, "proxy", "");
 
-				string tstr4 = (string)Registry.GetValue(strKeyPath, "hideRDPbar", "false");
+				string hideRDPbar = (string)Registry.GetValue(strKeyPath, "hideRDPbar", "false");
 
-				if (tstr4 != null)
+				if (hideRDPbar != null)
 				{
-					if (tstr4 == "true")
+					if (hideRDPbar == "true")
 						checkBoxSessionBar.Checked = true;
 				}//end if
 
-				string tstr5 = (string)Registry.GetValue(strKeyPath, "useIEproxy", "false");
+				string useIEproxy = (string)Registry.GetValue(strKeyPath, "useIEproxy", "false");
 
-				if (tstr5 != null)
+				if (useIEproxy != null)
 				{
-					if (tstr5 == "true") 
+					if (useIEproxy == "true") 
 						checkBoxUseIEproxy.Checked = true;
 				}//end if
 
 				textBoxConnName.Enabled = false;
 
 			
-				string tstr7 = (string)Registry.GetValue(strKeyPath, "ScreenMode", "0");
+				string screenMode = (string)Registry.GetValue(strKeyPath, "ScreenMode", "0");
 
-				if (tstr7 != null && tstr7.Length!=0)
+				if (screenMode != null && screenMode.Length!=0)
 				{
-					comboBoxScreen.SelectedIndex = int.Parse(tstr7);
+					comboBoxScreen.SelectedIndex = int.Parse(screenMode);
 				}//end if
 				else
 				{
@@ -603,15 +603,15 @@ namespace VDMConWiz
 					comboBoxScreen.SelectedIndex = 0;
 				}//end if - else
 
-				string tstr8 = (string)Registry.GetValue(strKeyPath, "LogoffMode", "0");
+				string logoffMode = (string)Registry.GetValue(strKeyPath, "LogoffMode", "0");
 
-				if (tstr8 != null && tstr8.Length != 0)
+				if (logoffMode != null && logoffMode.Length != 0)
 				{
-					if (int.Parse(tstr8) == 0)
+					if (int.Parse(logoffMode) == 0)
 						radioButtonGoConnList.Checked = true;
-					else if (int.Parse(tstr8) == 1)
+					else if (int.Parse(logoffMode) == 1)
 						radioButtonLogout.Checked = true;
-					else if (int.Parse(tstr8) == 2)
+					else if (int.Parse(logoffMode) == 2)
 						radioButtonExit.Checked = true;
 				}//end if
 				else
@@ -668,15 +668,15 @@ namespace VDMConWiz
 		{
 			try
 			{
-				Form i1_form = (Form) i_form;
+				Form form = (Form) i_form;
 
 				Screen screen = Screen.PrimaryScreen;
 
 				Rectangle workingRectangle = screen.WorkingArea;
 
-				Point p = new Point((workingRectangle.Width - i1_form.Width) / 2, (workingRectangle.Height - i1_form.Height) / 2);
+				Point p = new Point((workingRectangle.Width - form.Width) / 2, (workingRectangle.Height - form.Height) / 2);
 
-				i1_form.Location = p;
+				form.Location = p;
 			}//end try
 			catch (Exception)
 			{
@@ -713,8 +713,7 @@ namespace VDMConWiz
 				Registry.SetValue(strKeyPath, "server", textBoxServer.Text);
 				Registry.SetValue(strKeyPath, "username", textBoxUsername.Text);
 				
-				string encryped = EncryptString(textBoxPassword.Text);
-				Registry.SetValue(strKeyPath, "password", encryped);
+				Registry.SetValue(strKeyPath, "password", EncryptString(textBoxPassword.Text));
 				Registry.SetValue(strKeyPath, "domain", textBoxDomain.Text);
 
 				if (checkBoxAutologin.Checked)
@@ -722,17 +721,17 @@ namespace VDMConWiz
 				else Registry.SetValue(strKeyPath, "autologin", "false");
 				Registry.SetValue(strKeyPath, "brokersURL", textBoxBrokersURL.Text);
 
-				if (textBoxBrokerVersion.Text == "4.6")
+				if (comboBoxBrokerVersion.Text == "4.6")
 					Registry.SetValue(strKeyPath, "brokerVersion","4.6");
-				else if (textBoxBrokerVersion.Text == "4.5")
+				else if (comboBoxBrokerVersion.Text == "4.5")
 					Registry.SetValue(strKeyPath, "brokerVersion","4.5");
-				else if (textBoxBrokerVersion.Text == "4.0")
+				else if (comboBoxBrokerVersion.Text == "4.0")
 					Registry.SetValue(strKeyPath, "brokerVersion","4.0");
-				else if (textBoxBrokerVersion.Text == "3.1")
+				else if (comboBoxBrokerVersion.Text == "3.1")
 					Registry.SetValue(strKeyPath, "brokerVersion","3.1");
-				else if (textBoxBrokerVersion.Text == "3.0")
+				else if (comboBoxBrokerVersion.Text == "3.0")
 					Registry.SetValue(strKeyPath, "brokerVersion","3.0");
-				else if (textBoxBrokerVersion.Text == "2.1")
+				else if (comboBoxBrokerVersion.Text == "2.1")
 					Registry.SetValue(strKeyPath, "brokerVersion","2.0");
 				else
 					Registry.SetValue(strKeyPath, "brokerVersion","1.0");
