@@ -241,35 +241,24 @@ namespace VDMClient
 		{
 			string lastmsg		= "";
 			Int32 lastprogress	= 0;
-			ThreadStart progressBarActionHolder;
-			ThreadStart showStatusMessageHolder = null;
-			ThreadStart startActionHolder = null;
-			lastprogress = 0;
 
 			while (true == pbar_th_running)
 			{
 				if (lastmsg!=XCL.progress_msg) 
 				{
-					if (showStatusMessageHolder == null) showStatusMessageHolder = delegate 
+					this.Invoke(new ThreadStart(delegate 
 					{
 						this.PF.labelStatus.Text = XCL.progress_msg;
-					};
-					progressBarActionHolder = showStatusMessageHolder;
-					this.Invoke(progressBarActionHolder);
-					progressBarActionHolder = null;
+					}));
 					lastmsg=XCL.progress_msg;
 				}
 
 				if (lastprogress!=XCL.progress) 
 				{
-					if (startActionHolder == null) startActionHolder = delegate 
+					this.Invoke(new ThreadStart(delegate 
 					{
 						this.PF.progressBar.Value = XCL.progress;
-					};
-
-					progressBarActionHolder = startActionHolder;
-					this.Invoke(progressBarActionHolder);
-					progressBarActionHolder=null;
+					}));
 					lastprogress = XCL.progress;
 				}
 				System.Threading.Thread.Sleep(40);
@@ -434,15 +423,9 @@ namespace VDMClient
 				this.PF.Show();
 				this.PF.labelSpMsg.Text = "Waiting for VM to be ready.";
 
-				System.Threading.ThreadStart postToBrokerAction			= null;
-				postToBrokerAction = delegate 
+				System.Threading.ThreadStart postToBrokerAction = delegate 
 				{
-					System.Threading.ThreadStart progressBarActionHolder	= null;
-					System.Threading.ThreadStart showStatusMessageHolder	= null;
-					System.Threading.ThreadStart startActionHolder			= null;
-
-					progressBarActionHolder								= new ThreadStart(doPbar);
-					Thread progressBarThread							= new Thread(progressBarActionHolder);
+					Thread progressBarThread = new Thread(new ThreadStart(doPbar));
 					
 					try
 					{
@@ -460,18 +443,14 @@ namespace VDMClient
 						System.Threading.Thread.Sleep(100);
 						progressBarThread.Join();
 
-						if (showStatusMessageHolder == null) showStatusMessageHolder = delegate 
+						this.Invoke(new ThreadStart(delegate 
 						{
 							this.PF.labelSpMsg.Text = "";
 							this.PF.Hide();
 							this.Enabled = true;
 							this.Activate();
 							process_VDMGetConnectionDetails(response);						
-						};
-
-						progressBarActionHolder = showStatusMessageHolder;
-						this.Invoke(progressBarActionHolder);
-						progressBarActionHolder=null;
+						}));
 					} 
 					catch(Exception exc) 
 					{
@@ -479,15 +458,12 @@ namespace VDMClient
 						progressBarThread.Join();
 						MessageBox.Show("Failed to retrieve connection details.\n\nError:" + exc.Message);
 
-						if (startActionHolder == null) startActionHolder = delegate 
+						this.Invoke(new ThreadStart(delegate 
 						{
 							this.PF.Hide();
 							this.Enabled = true;
 							this.Activate();
-						};
-						progressBarActionHolder=startActionHolder;
-						this.Invoke(progressBarActionHolder);
-						progressBarActionHolder=null;
+						}));
 					}
 				};
 				
@@ -532,9 +508,7 @@ namespace VDMClient
 		{
 			if (this.InvokeRequired)
 			{
-				ThreadStart action = new ThreadStart(close_CleanUp);
-				this.Invoke(action);
-				action = null;
+				this.Invoke(new ThreadStart(close_CleanUp));
 				return;
 			}
 
@@ -836,9 +810,7 @@ namespace VDMClient
 		private void DoCheckStatus() {
 			if (this.InvokeRequired)
 			{
-				System.Threading.ThreadStart action = new ThreadStart(DoCheckStatus);
-				this.Invoke(action);
-				action = null;
+				this.Invoke(new ThreadStart(DoCheckStatus));
 				return;
 			}
 
