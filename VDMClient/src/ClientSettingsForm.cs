@@ -43,7 +43,7 @@ namespace VDMClient
         private System.Windows.Forms.Label labelProxy;
         private System.Windows.Forms.Label labelbrokerURL;
         private System.Windows.Forms.TextBox textBoxBrokersURL;
-        private System.Windows.Forms.Label label1;
+        private System.Windows.Forms.Label labelBrokerVersion;
         private System.Windows.Forms.CheckBox checkBoxUseIEproxy;
         private System.Windows.Forms.ComboBox comboBoxBrokerVersion;
         private System.Windows.Forms.TabPage tabSession;
@@ -107,7 +107,7 @@ namespace VDMClient
             this.textBoxBrokersURL = new System.Windows.Forms.TextBox();
             this.textBoxProxy = new System.Windows.Forms.TextBox();
             this.labelProxy = new System.Windows.Forms.Label();
-            this.label1 = new System.Windows.Forms.Label();
+            this.labelBrokerVersion = new System.Windows.Forms.Label();
             this.tabControlSettings.SuspendLayout();
             this.tabPageDefault.SuspendLayout();
             this.tabSession.SuspendLayout();
@@ -337,7 +337,7 @@ namespace VDMClient
             this.tabPageAdvanced.Controls.Add(this.textBoxBrokersURL);
             this.tabPageAdvanced.Controls.Add(this.textBoxProxy);
             this.tabPageAdvanced.Controls.Add(this.labelProxy);
-            this.tabPageAdvanced.Controls.Add(this.label1);
+            this.tabPageAdvanced.Controls.Add(this.labelBrokerVersion);
             this.tabPageAdvanced.Location = new System.Drawing.Point(4, 25);
             this.tabPageAdvanced.Name = "tabPageAdvanced";
             this.tabPageAdvanced.Size = new System.Drawing.Size(349, 172);
@@ -399,12 +399,12 @@ namespace VDMClient
             this.labelProxy.Size = new System.Drawing.Size(83, 23);
             this.labelProxy.Text = "Proxy:Port";
             // 
-            // label1
+            // labelBrokerVersion
             // 
-            this.label1.Location = new System.Drawing.Point(3, 61);
-            this.label1.Name = "label1";
-            this.label1.Size = new System.Drawing.Size(93, 23);
-            this.label1.Text = "Broker Version";
+            this.labelBrokerVersion.Location = new System.Drawing.Point(3, 61);
+            this.labelBrokerVersion.Name = "labelBrokerVersion";
+            this.labelBrokerVersion.Size = new System.Drawing.Size(93, 23);
+            this.labelBrokerVersion.Text = "Broker Version";
             // 
             // ClientSettingsForm
             // 
@@ -512,7 +512,6 @@ namespace VDMClient
         private bool writeConfigRegistry()
         {
             bool rc = false;
-            string strEncPass;
 
             try
             {
@@ -562,8 +561,7 @@ namespace VDMClient
                 Registry.SetValue(REGISTRY_CONFIG_ROOT, "username", textBoxUsername.Text);
                 // Only the registry copy of the password is encrypted; LI_Default.password gets
                 // the plain text below.
-                strEncPass = VCF.EncryptString(textBoxPassword.Text);
-                Registry.SetValue(REGISTRY_CONFIG_ROOT, "password", strEncPass);
+                Registry.SetValue(REGISTRY_CONFIG_ROOT, "password", VCF.EncryptString(textBoxPassword.Text));
                 Registry.SetValue(REGISTRY_CONFIG_ROOT, "domain", textBoxDomain.Text);
                 if (checkBoxAutologin.Checked)
                     Registry.SetValue(REGISTRY_CONFIG_ROOT, "autologin", "true");

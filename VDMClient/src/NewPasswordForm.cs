@@ -197,8 +197,7 @@ namespace VDMClient
 				this.PF.Show();
 				Thread th = new Thread(new ThreadStart(delegate()
 				{
-					ThreadStart pbar_delegate = new ThreadStart(this.doPbar);
-					Thread t2 = new Thread(pbar_delegate);
+					Thread pbarThread = new Thread(new ThreadStart(this.doPbar));
 
 					try
 					{
@@ -208,21 +207,21 @@ namespace VDMClient
 						Thread.Sleep(80);
 
 						this.pbar_th_running = true;
-						t2.Start();
+						pbarThread.Start();
 				
 						response = this.XCL.resolve(URL, this.VCF.LI_Default.proxyAddress, XMLrequest);
 
 						// The poller is stopped and joined before the progress window is hidden,
 						// so none of its Invokes reach it afterwards.
 						this.pbar_th_running = false;
-						t2.Join();
+						pbarThread.Join();
 
 						this.Invoke(new ThreadStart(delegate() { this.PF.Hide(); this.Enabled = true; this.Activate(); this.process_VDMchangePassword(response);}));
 					}
 					catch(Exception ex)
 					{
 						this.pbar_th_running=false;
-						t2.Join();	
+						pbarThread.Join();	
 
 						MessageBox.Show(ex.Message);
 						this.Invoke(new ThreadStart(delegate() { this.PF.Hide(); this.Enabled = true; this.Activate();})); 

@@ -588,8 +588,7 @@ namespace VDMClient
                     LI_Default.proxyAddress = "";
                 }
 								//------------------------------
-								string useIEproxy = "false";
-								useIEproxy = (string)Registry.GetValue(RegConfigPath, "useIEproxy", "false");
+								string useIEproxy = (string)Registry.GetValue(RegConfigPath, "useIEproxy", "false");
 								if (useIEproxy != null)
 								{
 									if (useIEproxy == "true")
@@ -989,8 +988,7 @@ namespace VDMClient
                 PF.Show();
                 ParameterizedThreadStart pts = new ParameterizedThreadStart( delegate
                                                                 {
-                                                                    ThreadStart ts = new ThreadStart( this.doPbar );
-                                                                    Thread pbarthread = new Thread( ts );
+                                                                    Thread pbarthread = new Thread( new ThreadStart( this.doPbar ) );
                                                                     try
                                                                     {
                                                                         pbar_th_running = false;
@@ -1094,9 +1092,8 @@ namespace VDMClient
             string result = getXmlNodeValue( "submit-authentication", "result", Response);
             if ( result == "ok" )
             {
-                string TCNres = getXmlNodeValue( "tunnel-connection", "result", Response );
-                string result2 = getXmlNodeValue("desktops", "result", Response);
-                if ( result2 == "ok")
+                string desktopsResult = getXmlNodeValue("desktops", "result", Response);
+                if ( desktopsResult == "ok")
                 {
                     ConnList = getVDMDesktopsConn(Response);
                     VDMConnListForm f_con = new VDMConnListForm(this);
@@ -1191,8 +1188,7 @@ namespace VDMClient
                 PF.Show();
                 ParameterizedThreadStart pts = new ParameterizedThreadStart( delegate
                                                                 {
-                                                                    ThreadStart ts = new ThreadStart( this.doPbar );
-                                                                    Thread pbarthread = new Thread( ts );
+                                                                    Thread pbarthread = new Thread( new ThreadStart( this.doPbar ) );
                                                                     try
                                                                     {
                                                                         pbar_th_running = false;
@@ -1338,8 +1334,7 @@ namespace VDMClient
                 PF.Show();
                 ParameterizedThreadStart pts = new ParameterizedThreadStart( delegate
                                                                 {
-                                                                    ThreadStart ts = new ThreadStart( this.doPbar );
-                                                                    Thread pbarthread = new Thread( ts );
+                                                                    Thread pbarthread = new Thread( new ThreadStart( this.doPbar ) );
                                                                     try
                                                                     {
                                                                         pbar_th_running = false;
@@ -1474,8 +1469,7 @@ namespace VDMClient
                 PF.Show();
                 ParameterizedThreadStart pts = new ParameterizedThreadStart( delegate
                                                                 {
-                                                                    ThreadStart ts = new ThreadStart( this.doPbar );
-                                                                    Thread pbarthread = new Thread( ts );
+                                                                    Thread pbarthread = new Thread( new ThreadStart( this.doPbar ) );
                                                                     try
                                                                     {
                                                                         pbar_th_running = false;

@@ -91,7 +91,7 @@ namespace VDMClient
 		/// Return: 
 		/// The string.
 		/// </summary> 
-		public string resolve(string sURL, string proxy, string i_XMLcode)
+		public string resolve(string sURL, string proxy, string XMLcode)
 		{
 			// Records the last step reached. It is shown in the exception raised after the third
 			// failure.
@@ -109,7 +109,6 @@ namespace VDMClient
 
 			// The scheme is found whatever its case; the address itself is used as given.
 			webAddress = sURL;
-			string XMLcode = i_XMLcode;
 
 			try
 			{
@@ -202,14 +201,14 @@ namespace VDMClient
 
 				iLine = 160;
 				
-				int length = 0;
+				int retries = 0;
 				// If the stream is not writable, it is fetched again, up to four more times and 50
 				// ms apart.
 				while(writeStm == null || !writeStm.CanWrite)
 				{
 					writeStm = objRequest.GetRequestStream();
-					if(length >= 3) break;
-					length++;
+					if(retries >= 3) break;
+					retries++;
 					System.Threading.Thread.Sleep(50);
 				}
 				
